@@ -66,15 +66,15 @@ public sealed class ParkingAreaCommandsProcessor :
     }
 
     /// <summary>
-    /// True maps to Backward and false to Forward, so this command and the direction command share
-    /// one path.
+    /// True maps to Arrow and false to Off, as ParkingAreaEntity.SetVehicleRotationEnabled maps its
+    /// flag, so this command and the direction command share one path.
     /// </summary>
     public void Invoke(SetParkingVehicleRotationCmd command) {
         SetVehicleDirection(
             command.ParkingAreaId,
             command.IsEnabled
-                ? ParkingVehicleDirection.Backward
-                : ParkingVehicleDirection.Forward,
+                ? ParkingVehicleDirection.Arrow
+                : ParkingVehicleDirection.Off,
             command);
     }
 

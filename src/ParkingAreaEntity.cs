@@ -9,7 +9,7 @@ using Mafi.Core;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static.Layout;
-using Mafi.Core.Prototypes.Proto;
+using static Mafi.Core.Prototypes.Proto;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Serialization;
 

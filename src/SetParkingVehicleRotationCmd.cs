@@ -7,8 +7,8 @@ using Mafi.Serialization;
 namespace TruckParking;
 
 /// <summary>
-/// Command kept alongside the direction command. The processor maps true to Backward and false to
-/// Forward.
+/// Command kept alongside the direction command. The processor maps true to Arrow and false to
+/// Off.
 /// </summary>
 [GenerateSerializer(false, null, 0)]
 public sealed class SetParkingVehicleRotationCmd : InputCommand {
