@@ -34,9 +34,13 @@ namespace TruckParking {
 		private readonly ParkingAreaGeometry m_geometry;
 
 		public ParkingAreaProto(ID id, Str strings, ParkingAreaSize size, ParkingAreaStyle style, int slotCount, ToolbarCategoryProto category)
-			: base(id, strings, new EntityLayout(new Mafi.RelTile2i(slotCount * ParkingAreaGeometry.For(size).SlotWidth, ParkingAreaGeometry.For(size).SlotLength)),
-				typeof(ParkingAreaEntity), category) {
-			m_geometry = ParkingAreaGeometry.For(size);
+			: this(id, strings, ParkingAreaGeometry.For(size), size, style, slotCount, category) {
+		}
+
+		private ParkingAreaProto(ID id, Str strings, ParkingAreaGeometry geometry, ParkingAreaSize size, ParkingAreaStyle style, int slotCount,
+			ToolbarCategoryProto category)
+			: base(id, strings, new EntityLayout(new Mafi.RelTile2i(slotCount * geometry.SlotWidth, geometry.SlotLength)), typeof(ParkingAreaEntity), category) {
+			m_geometry = geometry;
 			Size = size;
 			SlotCount = slotCount;
 			HasIntegratedSurface = style == ParkingAreaStyle.Paved;
