@@ -55,7 +55,6 @@ namespace Mafi.Collections.ImmutableCollections {
 		}
 
 		public int Length => m_items?.Length ?? 0;
-		public T this[int index] => m_items[index];
 
 		public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(m_items ?? new T[0])).GetEnumerator();
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

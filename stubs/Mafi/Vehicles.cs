@@ -361,7 +361,6 @@ namespace Mafi.Core.Vehicles.Excavators {
 namespace Mafi.Core.Vehicles.TreeHarvesters {
 	public enum TreeHarvesterState {
 		WaitingForCommand,
-		CuttingTree,
 	}
 
 	public sealed class TreeHarvester : Vehicle {
@@ -378,7 +377,6 @@ namespace Mafi.Core.Vehicles.TreeHarvesters {
 namespace Mafi.Core.Vehicles.TreePlanters {
 	public enum TreePlanterState {
 		WaitingForCommand,
-		Planting,
 	}
 
 	public sealed class TreePlanter : Vehicle {
