@@ -86,7 +86,7 @@ namespace Mafi.Core.Entities {
 			return entity != null;
 		}
 
-		public IEnumerable<T> GetAllEntitiesOfType<T>() where T : class, IEntity => m_entities.Values.OfType<T>().ToList();
+		public IEnumerable<T> GetAllEntitiesOfType<T>() where T : class, IEntity => m_entities.Values.OfType<T>();
 	}
 
 	/// <summary>Keeps what an entity stores of its settings for copying them to another.</summary>

@@ -211,7 +211,7 @@ namespace Mafi.Core.Vehicles {
 			m_entitiesManager = entitiesManager;
 		}
 
-		public IEnumerable<Vehicle> AllVehicles => m_vehicles.Where(v => !v.IsDestroyed).ToList();
+		public IEnumerable<Vehicle> AllVehicles => m_vehicles.Where(v => !v.IsDestroyed);
 
 		public T Add<T>(T vehicle) where T : Vehicle {
 			m_vehicles.Add(m_entitiesManager.Add(vehicle));
