@@ -41,10 +41,10 @@ namespace MultiLangLib {
 
 		/// <summary>Formats the text behind a key of the form "multilanglib.&lt;modId&gt;.&lt;textId&gt;".</summary>
 		public static string Format(string key, params object[] arguments) {
-			if (!key.StartsWith(FormatKeyPrefix, StringComparison.Ordinal) || key.IndexOf('.', FormatKeyPrefix.Length) < 0) {
+			int modIdEnd = key.StartsWith(FormatKeyPrefix, StringComparison.Ordinal) ? key.IndexOf('.', FormatKeyPrefix.Length) : -1;
+			if (modIdEnd < 0) {
 				return key;
 			}
-			int modIdEnd = key.IndexOf('.', FormatKeyPrefix.Length);
 			string text = Get(key.Substring(FormatKeyPrefix.Length, modIdEnd - FormatKeyPrefix.Length), key.Substring(modIdEnd + 1));
 			return string.Format(CultureInfo.InvariantCulture, text, arguments);
 		}
