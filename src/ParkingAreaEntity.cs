@@ -91,7 +91,7 @@ public sealed class ParkingAreaEntity : DecorationEntity, IEntityWithCloneableCo
   /// </summary>
   public EntityId? AssignedBuildingId {
     // EntityId.Invalid is kept internally and exposed as null.
-    get { return m_assignedBuildingId.IsNotValid ? (EntityId?)null : m_assignedBuildingId; }
+    get { return m_assignedBuildingId.IsNotValid ? null : m_assignedBuildingId; }
   }
 
   /// <summary>

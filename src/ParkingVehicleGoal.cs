@@ -56,8 +56,7 @@ namespace TruckParking {
         /// terrain or surface there.
         /// </summary>
         public override Tile3f GetGoalPosition() {
-            var surface = VehicleSurfaceProvider.GetVehicleSurfaceAt(GoalTile,
-                out var hasCloseoutSurface);
+            var surface = VehicleSurfaceProvider.GetVehicleSurfaceAt(GoalTile, out _);
             return GoalTile.CenterTile2f.ExtendHeight(surface);
         }
 

@@ -167,7 +167,7 @@ namespace TruckParking {
                     // vehicle holds is left alone.
                     var assignedJob = vehicle.CurrentJob;
                     NavigateToJob ownReturnJob = !vehicle.IsDestroyed && assignedJob.HasValue &&
-                        assignedJob.Value as NavigateToJob is NavigateToJob j && !j.IsTrueJob &&
+                        assignedJob.Value is NavigateToJob j && !j.IsTrueJob &&
                         !vehicle.HasTrueJob && ParkingVehicleGoal.IsParkingJob(j) ? j : null;
                     if (ownReturnJob != null) {
                         vehicle.CancelAllJobsAndResetState();
@@ -488,7 +488,7 @@ namespace TruckParking {
             }
             var assignedJob = vehicle.CurrentJob;
             if (!assignedJob.HasValue ||
-                !(assignedJob.Value as NavigateToJob is NavigateToJob navigateJob) ||
+                !(assignedJob.Value is NavigateToJob navigateJob) ||
                 navigateJob.IsTrueJob || ParkingVehicleGoal.IsParkingJob(navigateJob) ||
                 !HasExactStaticOwnerGoal(navigateJob, owner)) {
                 return false;
@@ -571,7 +571,7 @@ namespace TruckParking {
                 }
                 var assignedJob = vehicle.CurrentJob;
                 if (!assignedJob.HasValue ||
-                    !(assignedJob.Value as NavigateToJob is NavigateToJob assignedNavigateJob) ||
+                    !(assignedJob.Value is NavigateToJob assignedNavigateJob) ||
                     assignedNavigateJob.IsTrueJob || ParkingVehicleGoal.IsParkingJob(assignedNavigateJob) ||
                     !HasExactStaticOwnerGoal(assignedNavigateJob, owner) ||
                     !IsVehicleAtSlot(vehicle, CreateSlot(parkingArea, assignment.Value.SlotIndex))) {
@@ -597,7 +597,7 @@ namespace TruckParking {
                 }
                 var assignedJob = vehicle.CurrentJob;
                 if (!assignedJob.HasValue ||
-                    !(assignedJob.Value as NavigateToJob is NavigateToJob navigateJob) ||
+                    !(assignedJob.Value is NavigateToJob navigateJob) ||
                     navigateJob.IsTrueJob || ParkingVehicleGoal.IsParkingJob(navigateJob) ||
                     !HasExactStaticOwnerGoal(navigateJob, fuelStation) ||
                     !IsVehicleAtSlot(vehicle, CreateSlot(parkingArea, assignment.Value.SlotIndex))) {
