@@ -166,14 +166,12 @@ namespace TruckParking {
                     // Only a non-true parking NavigateToJob is cancelled here. Any other job the
                     // vehicle holds is left alone.
                     var assignedJob = vehicle.CurrentJob;
-                    NavigateToJob ownReturnJob = !vehicle.IsDestroyed && assignedJob.HasValue &&
+                    if (!vehicle.IsDestroyed && assignedJob.HasValue &&
                         assignedJob.Value is NavigateToJob j && !j.IsTrueJob &&
-                        !vehicle.HasTrueJob && ParkingVehicleGoal.IsParkingJob(j) ? j : null;
-                    if (ownReturnJob != null) {
+                        !vehicle.HasTrueJob && ParkingVehicleGoal.IsParkingJob(j)) {
                         vehicle.CancelAllJobsAndResetState();
                     }
                     m_vehiclesToRelease.Add(vehicle);
-                    continue;
                 }
             }
             foreach (Vehicle vehicle in m_vehiclesToRelease) {
@@ -833,11 +831,11 @@ namespace TruckParking {
         /// Otherwise only unassigned vehicles or fuel-station candidates are allowed.
         /// </summary>
         private bool IsVehicleAllowed(DecorationEntity parkingArea, Vehicle vehicle) {
-            if (parkingArea is ParkingAreaEntity linkedParking) {
-                if (!linkedParking.IsVehicleAllowed(vehicle)) {
+            if (parkingArea is ParkingAreaEntity parkingAreaEntity) {
+                if (!parkingAreaEntity.IsVehicleAllowed(vehicle)) {
                     return false;
                 }
-                if (TryGetActiveAssignedBuilding(linkedParking, out IEntityAssignedWithVehicles assignedBuilding)) {
+                if (TryGetActiveAssignedBuilding(parkingAreaEntity, out IEntityAssignedWithVehicles assignedBuilding)) {
                     return TryGetLiveAssignmentOwner(vehicle, out IEntityAssignedWithVehicles owner) &&
                         owner.Id == assignedBuilding.Id;
                 }
@@ -869,8 +867,7 @@ namespace TruckParking {
         private static AngleDegrees1f? ResolveVehicleDirection(
             DecorationEntity parkingArea,
             AngleDegrees1f arrowDirection) {
-            var linkedParking = parkingArea as ParkingAreaEntity;
-            return linkedParking?.ResolveVehicleDirection(arrowDirection);
+            return (parkingArea as ParkingAreaEntity)?.ResolveVehicleDirection(arrowDirection);
         }
 
         private bool TryGetParkingArea(
