@@ -49,7 +49,7 @@ namespace TruckParking {
 			// The load flag is passed through so the manager can tell a loaded save from a new
 			// game.
 			m_manager.PrepareAfterLoad(gameWasLoaded);
-			Log.Info("TruckParking: initialized with 48 parking variants, all-vehicle filters, building links, and maintenance bonuses; " + $"loadedSave={gameWasLoaded}.");
+			Log.Info($"TruckParking: initialized with 48 parking variants, all-vehicle filters, building links, and maintenance bonuses; loadedSave={gameWasLoaded}.");
 		}
 
 		public void MigrateJsonConfig(VersionSlim savedVersion, Dict<string, object> savedValues) {
